@@ -54,7 +54,7 @@ namespace GothicCrashHandler
             }
 
             // copy gothic_errorlog.txt if exists
-            var gothicErrorLogPath = @"System\gothic_errorlog.txt";
+            var gothicErrorLogPath = Path.Combine("System", "gothic_errorlog.txt");
             if (File.Exists(gothicErrorLogPath))
             {
                 File.Copy(gothicErrorLogPath, Path.Combine(crashDirPath, Path.GetFileName(gothicErrorLogPath)));

@@ -67,6 +67,7 @@ namespace GothicCrashHandler.Tests
         {
             File.WriteAllText(Path.Combine(gameDir, "System", "Gothic.ini"), "[GAME]");
             File.WriteAllText(Path.Combine(gameDir, "System", "Gothic.ini_bak"), "old");
+            File.WriteAllText(Path.Combine(gameDir, "System", "gothic_errorlog.txt"), "error log");
 
             Assert.Equal(0, runGame(() => File.WriteAllText(reportPath, "Access violation")));
 
@@ -75,6 +76,7 @@ namespace GothicCrashHandler.Tests
             Assert.Equal("Access violation", File.ReadAllText(Path.Combine(crashDir, "crash.log")));
             Assert.Equal("[GAME]", File.ReadAllText(Path.Combine(crashDir, "Gothic.ini")));
             Assert.False(File.Exists(Path.Combine(crashDir, "Gothic.ini_bak")));
+            Assert.Equal("error log", File.ReadAllText(Path.Combine(crashDir, "gothic_errorlog.txt")));
         }
 
         [Fact]
