@@ -62,15 +62,15 @@ namespace GothicCrashHandler
         }
 
         /// <summary>
-        /// Since msg is used as a format string, braces in it (for example in a path or exception
-        /// text) can make string.Format throw.
+        /// msg is used as a format string only when args are given, so braces in a logged path or
+        /// exception text are written as they are.
         /// </summary>
         public static void log(string msg, params object[] args)
         {
             var time = DateTime.Now.ToLongTimeString();
-            msg = time + " " + msg;
-            Console.WriteLine(msg, args);
-            File.AppendAllText(Path.Combine(appDataDir, "logs.txt"), string.Format(msg, args) + Environment.NewLine);
+            msg = time + " " + (args.Length > 0 ? string.Format(msg, args) : msg);
+            Console.WriteLine(msg);
+            File.AppendAllText(Path.Combine(appDataDir, "logs.txt"), msg + Environment.NewLine);
         }
 
         static int appMain(string[] args)

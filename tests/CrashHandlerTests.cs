@@ -11,7 +11,8 @@ namespace GothicCrashHandler.Tests
     public class CrashHandlerTests : IDisposable
     {
         private readonly string root = Directory.CreateTempSubdirectory("crashhandler").FullName;
-        private string gameDir => Path.Combine(root, "game");
+        // Braces in the game folder reach the log through the paths.
+        private string gameDir => Path.Combine(root, "game {1}");
         private string handlerDir => Path.Combine(root, "config", "KmCrashHandler");
         private string reportPath => Path.Combine(gameDir, "crash.log");
         private string logs => File.ReadAllText(Path.Combine(handlerDir, "logs.txt"));
